@@ -1,0 +1,7 @@
+namespace VehicleDynamics.AGX
+{
+    public interface IHydraulicLock
+    {
+        bool IsLocked { get; }
+    }
+}

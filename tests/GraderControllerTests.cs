@@ -1,0 +1,145 @@
+using AGXUnity;
+using VehicleDynamics.AGX.Example;
+using Xunit;
+
+namespace VehicleDynamics.AGX.Tests
+{
+    public class GraderControllerTests
+    {
+        private GraderScene _scene = new GraderScene();
+
+        private GraderController Grader => _scene.Grader;
+
+        private TargetSpeedController Motor(string joint) => _scene.Joints[joint].GetController<TargetSpeedController>();
+
+        private LockController Lock(string joint) => _scene.Joints[joint].GetController<LockController>();
+
+        private float Position(string joint) => _scene.Joints[joint].GetCurrentAngle();
+
+        private void AssertDriven(string joint, float speed)
+        {
+            Assert.True(Motor(joint).Enable, joint);
+            Assert.False(Lock(joint).Enable, joint);
+            Assert.Equal(speed, Motor(joint).Speed, 5);
+        }
+
+        private void AssertLocked(string joint)
+        {
+            Assert.False(Motor(joint).Enable, joint);
+            Assert.True(Lock(joint).Enable, joint);
+            Assert.Equal(Position(joint), Lock(joint).Position);
+        }
+
+        [Fact]
+        public void MoldboardTipFollowsItsCommandAndLocksWhereItStandsAtZero()
+        {
+            Grader.NormalizedMoldboardTipSpeedCmd = 0.5f;
+            _scene.Step();
+            AssertDriven("MoldboardTipPrismatic", 0.1f);
+            Assert.Equal(0.1f * GraderScene.FixedDeltaTime, Position("MoldboardTipPrismatic"), 5);
+
+            Grader.NormalizedMoldboardTipSpeedCmd = 0f;
+            _scene.Step();
+            AssertLocked("MoldboardTipPrismatic");
+            Assert.NotEqual(0f, Lock("MoldboardTipPrismatic").Position);
+        }
+
+        [Theory]
+        [InlineData("MoldboardSideShiftPrismatic", 4f)]
+        [InlineData("CircleRotationHinge", 6f)]
+        public void AReversalIsHeldLockedForExactlyOneStep(string joint, float mod)
+        {
+            void Command(float value)
+            {
+                if (joint == "CircleRotationHinge")
+                    Grader.NormalizedCircleRotationSpeedCmd = value;
+                else
+                    Grader.NormalizedMoldboardSideShiftSpeedCmd = value;
+            }
+
+            Command(-0.5f);
+            _scene.Step();
+            AssertLocked(joint);
+            _scene.Step();
+            AssertDriven(joint, -0.5f * mod);
+
+            Command(0.5f);
+            _scene.Step();
+            AssertLocked(joint);
+            _scene.Step();
+            AssertDriven(joint, 0.5f * mod);
+        }
+
+        [Fact]
+        public void LiftCylindersFollowTheirOwnCommands()
+        {
+            Grader.NormalizedLeftLiftCylinderCmd = 1f;
+            Grader.NormalizedRightLiftCylinderCmd = -0.5f;
+            _scene.Step();
+            AssertDriven("LeftLiftCylinderPrismatic", 0.5f);
+            AssertDriven("RightLiftCylinderPrismatic", -0.25f);
+        }
+
+        [Fact]
+        public void SteeringDrivesArticulationSteerAndOpposedLean()
+        {
+            Grader.NormalizedArticulationCmd = 0.5f;
+            Grader.NormalizedSteer = -0.5f;
+            Grader.NormalizedFrontWheelsLeanCmd = 0.5f;
+            _scene.Step();
+            AssertDriven("ArticulationHinge", 0.4f);
+            AssertDriven("LeftWheelSteerHinge", -0.25f);
+            AssertDriven("RightWheelSteerHinge", -0.25f);
+            AssertDriven("LeftWheelLeanHinge", 0.25f);
+            AssertDriven("RightWheelLeanHinge", -0.25f);
+        }
+
+        [Fact]
+        public void EngineSpeedScalesEverySpeed()
+        {
+            Grader.RPMmod = 0.5f;
+            Grader.NormalizedMoldboardTipSpeedCmd = 1f;
+            Grader.NormalizedArticulationCmd = 1f;
+            _scene.Step();
+            AssertDriven("MoldboardTipPrismatic", 0.1f);
+            AssertDriven("ArticulationHinge", 0.4f);
+        }
+
+        [Fact]
+        public void WhileHydraulicallyLockedCommandsChangeNothing()
+        {
+            _scene.HydraulicLock.IsLocked = true;
+            Assert.True(Grader.HydraulicLock);
+            Grader.NormalizedMoldboardTipSpeedCmd = 1f;
+            _scene.Step();
+            Assert.False(Motor("MoldboardTipPrismatic").Enable);
+            Assert.Equal(0f, Position("MoldboardTipPrismatic"));
+
+            _scene.HydraulicLock.IsLocked = false;
+            Assert.False(Grader.HydraulicLock);
+            _scene.Step();
+            AssertDriven("MoldboardTipPrismatic", 0.2f);
+        }
+
+        [Fact]
+        public void ActivityFlagsFollowTheDrivenJointUntilLockedOrAtARangeEnd()
+        {
+            Assert.False(Grader.IsMoldboardTipActive);
+            Grader.NormalizedMoldboardTipSpeedCmd = 1f;
+            Grader.NormalizedArticulationCmd = 1f;
+            _scene.Step();
+            Assert.True(Grader.IsMoldboardTipActive);
+            Assert.True(Grader.IsArticulationAutoCenterActive);
+
+            while (Position("MoldboardTipPrismatic") < GraderScene.PrismaticRange)
+                _scene.Step();
+            Assert.False(Grader.IsMoldboardTipActive);
+            Assert.True(Grader.IsArticulationAutoCenterActive);
+
+            Grader.NormalizedArticulationCmd = 0f;
+            _scene.Step();
+            Assert.False(Grader.IsArticulationAutoCenterActive);
+        }
+
+    }
+}
