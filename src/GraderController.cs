@@ -256,6 +256,14 @@ namespace VehicleDynamics.AGX
                 _circleRotationNativeHinge = InitializeNativeHinge(CircleRotationHinge);
             }
 
+            if (RipperPrismatic)
+            {
+                _ripperSpeedController = GetTargetSpeedController(RipperPrismatic);
+                _ripperLockController = GetLockController(RipperPrismatic);
+                _ripperNativePrismatic = InitializeNativePrismatic(RipperPrismatic);
+                _ripperRangeController = RipperPrismatic.GetController<RangeController>();
+            }
+
             if (ArticulationHinge)
             {
                 _articulationSpeedController = GetTargetSpeedController(ArticulationHinge);
@@ -318,6 +326,8 @@ namespace VehicleDynamics.AGX
 
             LockCircleRotation();
 
+            LockRipper();
+
             LockArticulationAutoCenter();
 
             LockLeftWheelSteer();
@@ -344,6 +354,8 @@ namespace VehicleDynamics.AGX
 
             SetCircleRotationSpeed();
 
+            SetRipperSpeed();
+
             SetArticulationAutoCenter();
 
             SetLeftWheelSteer();
@@ -364,6 +376,7 @@ namespace VehicleDynamics.AGX
             ResetConstraint(MoldboardTipPrismatic, _moldboardTipSpeedController, _moldboardTipLockController);
             ResetConstraint(MoldboardSideShiftPrismatic, _moldboardSideShiftSpeedController, _moldboardSideShiftLockController);
             ResetConstraint(CircleRotationHinge, _circleRotationSpeedController, _circleRotationLockController);
+            ResetConstraint(RipperPrismatic, _ripperSpeedController, _ripperLockController);
             ResetConstraint(ArticulationHinge, _articulationSpeedController, _articulationLockController);
             ResetConstraint(LeftWheelSteerHinge, _leftWheelSteerSpeedController, _leftWheelSteerLockController);
             ResetConstraint(RightWheelSteerHinge, _rightWheelSteerSpeedController, _rightWheelSteerLockController);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using AGXUnity;
 using VehicleDynamics.AGX.Example;
 using Xunit;
@@ -28,6 +29,24 @@ namespace VehicleDynamics.AGX.Tests
             Assert.False(Motor(joint).Enable, joint);
             Assert.True(Lock(joint).Enable, joint);
             Assert.Equal(Position(joint), Lock(joint).Position);
+        }
+
+        [Fact]
+        public void StartFindsTheHydraulicLockAndEveryJointsControllersAndNativeJoint()
+        {
+            object Field(string name) => typeof(GraderController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Grader);
+
+            Assert.Same(_scene.HydraulicLock, Field("_hydraulicLock"));
+            foreach (var (name, joint) in _scene.Joints)
+            {
+                var kind = name.EndsWith("Prismatic") ? "Prismatic" : "Hinge";
+                var stem = "_" + char.ToLower(name[0]) + name.Substring(1, name.Length - kind.Length - 1);
+                Assert.Same(Motor(name), Field(stem + "SpeedController"));
+                Assert.Same(Lock(name), Field(stem + "LockController"));
+                Assert.Same(joint.Native, Field(stem + "Native" + kind));
+                if (kind == "Prismatic")
+                    Assert.Same(joint.GetController<RangeController>(), Field(stem + "RangeController"));
+            }
         }
 
         [Fact]
@@ -71,6 +90,26 @@ namespace VehicleDynamics.AGX.Tests
         }
 
         [Fact]
+        public void RipperFollowsItsCommandHoldsAReversalAndLocksAtZero()
+        {
+            Grader.NormalizedRipperSpeedCmd = 0.5f;
+            _scene.Step();
+            AssertDriven("RipperPrismatic", 0.4f);
+            Assert.True(Grader.IsRipperActive);
+
+            Grader.NormalizedRipperSpeedCmd = -0.5f;
+            _scene.Step();
+            AssertLocked("RipperPrismatic");
+            Assert.False(Grader.IsRipperActive);
+            _scene.Step();
+            AssertDriven("RipperPrismatic", -0.4f);
+
+            Grader.NormalizedRipperSpeedCmd = 0f;
+            _scene.Step();
+            AssertLocked("RipperPrismatic");
+        }
+
+        [Fact]
         public void LiftCylindersFollowTheirOwnCommands()
         {
             Grader.NormalizedLeftLiftCylinderCmd = 1f;
@@ -103,6 +142,21 @@ namespace VehicleDynamics.AGX.Tests
             _scene.Step();
             AssertDriven("MoldboardTipPrismatic", 0.1f);
             AssertDriven("ArticulationHinge", 0.4f);
+        }
+
+        [Fact]
+        public void WithTheEngineOffEveryJointLocksAndNoCommandMovesOne()
+        {
+            Grader.NormalizedMoldboardTipSpeedCmd = 1f;
+            Grader.NormalizedSteer = 1f;
+            _scene.Step();
+            _scene.SetField("engineOn", false);
+            Grader.NormalizedLeftLiftCylinderCmd = 1f;
+            _scene.Step();
+            _scene.Step();
+            foreach (var joint in _scene.Joints.Keys)
+                AssertLocked(joint);
+            Assert.Equal(0f, Position("LeftLiftCylinderPrismatic"));
         }
 
         [Fact]
@@ -141,5 +195,40 @@ namespace VehicleDynamics.AGX.Tests
             Assert.False(Grader.IsArticulationAutoCenterActive);
         }
 
+        [Fact]
+        public void TestSceneDrivesEveryAssignedJointFromTheInspector()
+        {
+            _scene = new GraderScene(isTestScene: true);
+            _scene.SetField("controllerEnabled", false);
+            _scene.SetField("RightLiftCylinderPrismatic", null);
+            _scene.SetField("_moldboardTip", 1f);
+            _scene.SetField("_ripper", 1f);
+            _scene.SetField("_wheelLean", 0.5f);
+            _scene.SetField("_leftLiftCylinder", -1f);
+            _scene.Step();
+            AssertDriven("MoldboardTipPrismatic", 0.2f);
+            AssertDriven("RipperPrismatic", 0.8f);
+            AssertDriven("LeftWheelLeanHinge", 0.25f);
+            AssertDriven("RightWheelLeanHinge", 0.25f);
+            AssertDriven("LeftLiftCylinderPrismatic", -0.5f);
+            AssertDriven("CircleRotationHinge", 0f);
+            Assert.False(Motor("RightLiftCylinderPrismatic").Enable);
+        }
+
+        [Fact]
+        public void ControllerOffHoldsEveryJointAndSwitchingResetsThemFirst()
+        {
+            _scene.SetField("controllerEnabled", false);
+            _scene.Step();
+            foreach (var joint in _scene.Joints.Keys)
+                AssertLocked(joint);
+
+            _scene = new GraderScene(isTestScene: true);
+            _scene.Step();
+            _scene.SetField("controllerEnabled", false);
+            _scene.GameObject.SendMessage("FixedUpdate");
+            foreach (var joint in _scene.Joints.Keys)
+                AssertDriven(joint, 0f);
+        }
     }
 }
