@@ -114,7 +114,7 @@ namespace VehicleDynamics.AGX
         public float NormalizedRightLiftCylinderCmd { get; set; }
         public float NormalizedSteer { get; set; }
         public float Effectiveness { get; set; }
-        public float CurrentSteer { get; }
+        public float CurrentSteer => (float)_leftWheelSteerNativeHinge.getAngle();
 
         public bool HydraulicLock => IsHydraulicLocked();
         public bool IsMoldboardTipActive => _moldboardTipActive && IsMoldboardTipInRange();
@@ -130,13 +130,13 @@ namespace VehicleDynamics.AGX
             _hydraulicLock = GetComponent<IHydraulicLock>();
         }
 
-        public float MoldboardTipValue { get; }
-        public float MoldboardSideShiftValue { get; }
-        public float CircleRotationValue { get; }
-        public float ArticulationValue { get; }
-        public float LeanValue { get; }
-        public float LeftLiftCylinderValue { get; }
-        public float RightLiftCylinderValue { get; }
+        public float MoldboardTipValue => (float)_moldboardTipNativePrismatic.getAngle();
+        public float MoldboardSideShiftValue => (float)_moldboardSideShiftNativePrismatic.getAngle();
+        public float CircleRotationValue => (float)_circleRotationNativeHinge.getAngle();
+        public float ArticulationValue => (float)_articulationNativeHinge.getAngle();
+        public float LeanValue => (float)_leftWheelLeanNativeHinge.getAngle();
+        public float LeftLiftCylinderValue => (float)_leftLiftCylinderNativePrismatic.getAngle();
+        public float RightLiftCylinderValue => (float)_rightLiftCylinderNativePrismatic.getAngle();
 
         public void SetMoldboardTip(float value)
         {

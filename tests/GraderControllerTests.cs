@@ -196,6 +196,33 @@ namespace VehicleDynamics.AGX.Tests
         }
 
         [Fact]
+        public void ReadOutsGiveTheJointsPositions()
+        {
+            Grader.NormalizedMoldboardTipSpeedCmd = 1f;
+            Grader.NormalizedMoldboardSideShiftSpeedCmd = 0.1f;
+            Grader.NormalizedCircleRotationSpeedCmd = 0.2f;
+            Grader.NormalizedArticulationCmd = 0.3f;
+            Grader.NormalizedFrontWheelsLeanCmd = 0.4f;
+            Grader.NormalizedLeftLiftCylinderCmd = 0.5f;
+            Grader.NormalizedRightLiftCylinderCmd = -0.6f;
+            Grader.NormalizedSteer = 0.7f;
+            _scene.Step();
+            _scene.Step();
+            var readOuts = new[]
+            {
+                ("MoldboardTipPrismatic", Grader.MoldboardTipValue), ("MoldboardSideShiftPrismatic", Grader.MoldboardSideShiftValue),
+                ("CircleRotationHinge", Grader.CircleRotationValue), ("ArticulationHinge", Grader.ArticulationValue),
+                ("LeftWheelLeanHinge", Grader.LeanValue), ("LeftLiftCylinderPrismatic", Grader.LeftLiftCylinderValue),
+                ("RightLiftCylinderPrismatic", Grader.RightLiftCylinderValue), ("LeftWheelSteerHinge", Grader.CurrentSteer)
+            };
+            foreach (var (joint, value) in readOuts)
+            {
+                Assert.NotEqual(0f, value);
+                Assert.Equal(Position(joint), value);
+            }
+        }
+
+        [Fact]
         public void TestSceneDrivesEveryAssignedJointFromTheInspector()
         {
             _scene = new GraderScene(isTestScene: true);
