@@ -57,11 +57,6 @@ namespace UnityEngine
         {
             return gameObject.GetComponent<T>();
         }
-
-        public void SendMessage(string methodName)
-        {
-            gameObject.SendMessage(methodName);
-        }
     }
 
     public class Behaviour : Component
@@ -80,13 +75,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : Attribute
     {
-        public readonly float min;
-        public readonly float max;
-
+        // Only shapes the inspector's slider.
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
     }
 
