@@ -24,12 +24,15 @@ namespace VehicleDynamics.AGX.Example
         public readonly GraderController Grader;
         public readonly Dictionary<string, Constraint> Joints = new Dictionary<string, Constraint>();
 
-        public GraderScene(bool isTestScene = false)
+        public GraderScene(bool isTestScene = false, string missingJoint = null)
         {
             HydraulicLock = GameObject.AddComponent<HydraulicLock>();
             Grader = GameObject.AddComponent<GraderController>();
             foreach (var name in JointNames)
             {
+                if (name == missingJoint)
+                    continue;
+
                 var prismatic = name.EndsWith("Prismatic");
                 var joint = Constraint.Create(prismatic ? ConstraintType.Prismatic : ConstraintType.Hinge).GetComponent<Constraint>();
                 if (prismatic)

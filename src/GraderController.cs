@@ -388,7 +388,7 @@ namespace VehicleDynamics.AGX
 
         private void LockMoldboardTip()
         {
-            if (_moldboardTipLockController.Enable)
+            if (!MoldboardTipPrismatic || _moldboardTipLockController.Enable)
                 return;
 
             LockConstraint(MoldboardTipPrismatic, _moldboardTipSpeedController, _moldboardTipLockController);
@@ -398,7 +398,7 @@ namespace VehicleDynamics.AGX
 
         private void LockMoldboardSideShift()
         {
-            if (_moldboardSideShiftLockController.Enable)
+            if (!MoldboardSideShiftPrismatic || _moldboardSideShiftLockController.Enable)
                 return;
 
             LockConstraint(MoldboardSideShiftPrismatic, _moldboardSideShiftSpeedController, _moldboardSideShiftLockController);
@@ -408,7 +408,7 @@ namespace VehicleDynamics.AGX
 
         private void LockCircleRotation()
         {
-            if (_circleRotationLockController.Enable)
+            if (!CircleRotationHinge || _circleRotationLockController.Enable)
                 return;
 
             LockConstraint(CircleRotationHinge, _circleRotationSpeedController, _circleRotationLockController);
@@ -418,7 +418,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRipper()
         {
-            if (_ripperLockController.Enable)
+            if (!RipperPrismatic || _ripperLockController.Enable)
                 return;
 
             LockConstraint(RipperPrismatic, _ripperSpeedController, _ripperLockController);
@@ -428,7 +428,7 @@ namespace VehicleDynamics.AGX
 
         private void LockArticulationAutoCenter()
         {
-            if (_articulationLockController.Enable)
+            if (!ArticulationHinge || _articulationLockController.Enable)
                 return;
 
             LockConstraint(ArticulationHinge, _articulationSpeedController, _articulationLockController);
@@ -438,7 +438,7 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftWheelSteer()
         {
-            if (_leftWheelSteerLockController.Enable)
+            if (!LeftWheelSteerHinge || _leftWheelSteerLockController.Enable)
                 return;
 
             LockConstraint(LeftWheelSteerHinge, _leftWheelSteerSpeedController, _leftWheelSteerLockController);
@@ -448,7 +448,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRightWheelSteer()
         {
-            if (_rightWheelSteerLockController.Enable)
+            if (!RightWheelSteerHinge || _rightWheelSteerLockController.Enable)
                 return;
 
             LockConstraint(RightWheelSteerHinge, _rightWheelSteerSpeedController, _rightWheelSteerLockController);
@@ -458,7 +458,7 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftWheelLean()
         {
-            if (_leftWheelLeanLockController.Enable)
+            if (!LeftWheelLeanHinge || _leftWheelLeanLockController.Enable)
                 return;
 
             LockConstraint(LeftWheelLeanHinge, _leftWheelLeanSpeedController, _leftWheelLeanLockController);
@@ -468,7 +468,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRightWheelLean()
         {
-            if (_rightWheelLeanLockController.Enable)
+            if (!RightWheelLeanHinge || _rightWheelLeanLockController.Enable)
                 return;
 
             LockConstraint(RightWheelLeanHinge, _rightWheelLeanSpeedController, _rightWheelLeanLockController);
@@ -478,7 +478,7 @@ namespace VehicleDynamics.AGX
 
         private void LockLeftLiftCylinder()
         {
-            if (_leftLiftCylinderLockController.Enable)
+            if (!LeftLiftCylinderPrismatic || _leftLiftCylinderLockController.Enable)
                 return;
 
             LockConstraint(LeftLiftCylinderPrismatic, _leftLiftCylinderSpeedController, _leftLiftCylinderLockController);
@@ -488,7 +488,7 @@ namespace VehicleDynamics.AGX
 
         private void LockRightLiftCylinder()
         {
-            if (_rightLiftCylinderLockController.Enable)
+            if (!RightLiftCylinderPrismatic || _rightLiftCylinderLockController.Enable)
                 return;
 
             LockConstraint(RightLiftCylinderPrismatic, _rightLiftCylinderSpeedController, _rightLiftCylinderLockController);
@@ -498,7 +498,7 @@ namespace VehicleDynamics.AGX
 
         private void SetMoldboardTipSpeed()
         {
-            if (engineOn && HasValue(NormalizedMoldboardTipSpeedCmd))
+            if (MoldboardTipPrismatic && engineOn && HasValue(NormalizedMoldboardTipSpeedCmd))
             {
                 SetMoldboardTip(NormalizedMoldboardTipSpeedCmd);
             }
@@ -510,7 +510,7 @@ namespace VehicleDynamics.AGX
         private void SetMoldboardSideShiftSpeed()
         {
             var moldboardSideDirection = Mathf.Sign(lastMoldboardSideShiftValue);
-            if (engineOn && HasValue(NormalizedMoldboardSideShiftSpeedCmd) && 
+            if (MoldboardSideShiftPrismatic && engineOn && HasValue(NormalizedMoldboardSideShiftSpeedCmd) && 
                 moldboardSideDirection == Mathf.Sign(NormalizedMoldboardSideShiftSpeedCmd))
             {
                 SetMoldboardSideShift(NormalizedMoldboardSideShiftSpeedCmd);
@@ -525,7 +525,7 @@ namespace VehicleDynamics.AGX
         private void SetCircleRotationSpeed()
         {
             var circleDirection = Mathf.Sign(lastCircleRotationValue);
-            if (engineOn && HasValue(NormalizedCircleRotationSpeedCmd) && 
+            if (CircleRotationHinge && engineOn && HasValue(NormalizedCircleRotationSpeedCmd) && 
                 circleDirection == Mathf.Sign(NormalizedCircleRotationSpeedCmd))
             {
                 SetCircleRotation(NormalizedCircleRotationSpeedCmd);
@@ -541,7 +541,7 @@ namespace VehicleDynamics.AGX
         private void SetRipperSpeed()
         {
             var ripperDirection = Mathf.Sign(lastRipperValue);
-            if (engineOn && HasValue(NormalizedRipperSpeedCmd) && 
+            if (RipperPrismatic && engineOn && HasValue(NormalizedRipperSpeedCmd) && 
                 ripperDirection == Mathf.Sign(NormalizedRipperSpeedCmd))
             {
                 SetRipper(NormalizedRipperSpeedCmd);
@@ -556,7 +556,7 @@ namespace VehicleDynamics.AGX
 
         private void SetArticulationAutoCenter()
         {
-            if (engineOn && HasValue(NormalizedArticulationCmd))
+            if (ArticulationHinge && engineOn && HasValue(NormalizedArticulationCmd))
             {
                 SetArticulationAutoCenter(NormalizedArticulationCmd);
             }
@@ -568,7 +568,7 @@ namespace VehicleDynamics.AGX
 
         private void SetLeftWheelSteer()
         {
-            if ( engineOn && HasValue(NormalizedSteer))
+            if ( LeftWheelSteerHinge && engineOn && HasValue(NormalizedSteer))
             {
                 SetLeftWheelSteer(NormalizedSteer);
             }
@@ -580,7 +580,7 @@ namespace VehicleDynamics.AGX
 
         private  void SetRightWheelSteer()
         {
-            if ( engineOn && HasValue(NormalizedSteer) )
+            if ( RightWheelSteerHinge && engineOn && HasValue(NormalizedSteer) )
             {
                 SetRightWheelSteer(NormalizedSteer);
             }
@@ -592,7 +592,7 @@ namespace VehicleDynamics.AGX
 
         private void SetLeftWheelLean()
         {
-            if (engineOn && HasValue(NormalizedFrontWheelsLeanCmd))
+            if (LeftWheelLeanHinge && engineOn && HasValue(NormalizedFrontWheelsLeanCmd))
             {
                 SetLeftWheelLean(NormalizedFrontWheelsLeanCmd);
             }
@@ -604,7 +604,7 @@ namespace VehicleDynamics.AGX
 
         private void SetRightWheelLean()
         {
-            if (engineOn && HasValue(NormalizedFrontWheelsLeanCmd))
+            if (RightWheelLeanHinge && engineOn && HasValue(NormalizedFrontWheelsLeanCmd))
             {
                 SetRightWheelLean(-NormalizedFrontWheelsLeanCmd);
             }
@@ -616,7 +616,7 @@ namespace VehicleDynamics.AGX
 
         private void SetLeftLiftCylinder()
         {
-            if (engineOn && HasValue(NormalizedLeftLiftCylinderCmd))
+            if (LeftLiftCylinderPrismatic && engineOn && HasValue(NormalizedLeftLiftCylinderCmd))
             {
                 SetLeftLiftCylinder(NormalizedLeftLiftCylinderCmd);
             }
@@ -628,7 +628,7 @@ namespace VehicleDynamics.AGX
 
         private void SetRightLiftCylinder()
         {
-            if (engineOn && HasValue(NormalizedRightLiftCylinderCmd))
+            if (RightLiftCylinderPrismatic && engineOn && HasValue(NormalizedRightLiftCylinderCmd))
             {
                 SetRightLiftCylinder(NormalizedRightLiftCylinderCmd);
             }

@@ -107,6 +107,14 @@ namespace VehicleDynamics.AGX.Tests
             Grader.NormalizedRipperSpeedCmd = 0f;
             _scene.Step();
             AssertLocked("RipperPrismatic");
+
+            _scene = new GraderScene(missingJoint: "RipperPrismatic");
+            Grader.NormalizedRipperSpeedCmd = 1f;
+            Grader.NormalizedArticulationCmd = 1f;
+            _scene.Step();
+            Grader.NormalizedRipperSpeedCmd = 0f;
+            _scene.Step();
+            AssertDriven("ArticulationHinge", 0.8f);
         }
 
         [Fact]
